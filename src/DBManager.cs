@@ -202,8 +202,7 @@ namespace JalveNix
             return transactionServer;
         }
         /// <summary>
-        /// Always returns false, even after a rollback that works, so the result does not show
-        /// whether it succeeded.
+        /// Returns true only when the rollback ran, like BeginTransaction and CommitTransaction.
         /// </summary>
         public bool RollbackTransaction()
         {
@@ -213,6 +212,7 @@ namespace JalveNix
                 if (transactionServer != null)
                 {
                     transactionServer.ConnectionContext.RollBackTransaction();
+                    rollback = true;
                 }
             }
             catch (Exception e)
