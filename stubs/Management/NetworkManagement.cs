@@ -39,7 +39,7 @@ namespace ManagementTools
                     {
                         IPEndPoint from = null;
                         byte[] reply = browser.Receive(ref from);
-                        string[] fields = Encoding.ASCII.GetString(reply, 3, Math.Max(0, reply.Length - 3)).Split(';');
+                        string[] fields = Encoding.ASCII.GetString(reply, 3, reply.Length - 3).Split(';');
                         string name = "";
                         for (int i = 0; reply[0] == 5 && i + 1 < fields.Length; i++)
                         {
