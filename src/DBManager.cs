@@ -223,7 +223,8 @@ namespace JalveNix
         }
         /// <summary>
         /// The caller owns the server and its transaction. On failure the open transaction is
-        /// rolled back, so a later CommitTransaction has nothing left to commit.
+        /// rolled back, so a later CommitTransaction has nothing left to commit; MainException
+        /// keeps the script's error.
         /// </summary>
         public bool RunScript(Server server, string script)
         {
@@ -235,13 +236,20 @@ namespace JalveNix
             }
             catch (Exception e)
             {
-                // A null server makes the call above throw a NullReferenceException, so this check
-                // keeps the handler from throwing a second one.
-                if(server != null)
-                {
-                    server.ConnectionContext.RollBackTransaction();
-                }
                 mainException = e;
+                try
+                {
+                    // A null server makes the call above throw a NullReferenceException, so this check
+                    // keeps the handler from throwing a second one.
+                    if(server != null)
+                    {
+                        server.ConnectionContext.RollBackTransaction();
+                    }
+                }
+                catch (Exception)
+                {
+                    // No transaction was open, or the server had already rolled it back.
+                }
             }
             return connected;
         }

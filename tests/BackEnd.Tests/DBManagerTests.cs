@@ -106,6 +106,10 @@ namespace JalveNix
             Assert.True(manager.RollbackTransaction());
             manager.CloseConnection();
             Assert.False(manager.ValidateIxlaTraDB());
+
+            server = manager.OpenConnection();
+            Assert.False(manager.RunScript(server, "SELECT * FROM Missing"));
+            Assert.Contains("Missing", manager.MainException.Message);
         }
 
         [Fact]
