@@ -123,37 +123,37 @@ namespace JalveNix
         /// </summary>
         public bool BeginTransaction()
         {
-            bool rollback = false;
+            bool started = false;
             try
             {
                 if (transactionServer != null)
                 {
                     transactionServer.ConnectionContext.BeginTransaction();
-                    rollback = true;
+                    started = true;
                 }
             }
             catch (Exception e)
             {
                 mainException = e;
             }
-            return rollback;
+            return started;
         }
         public bool CommitTransaction()
         {
-            bool rollback = false;
+            bool committed = false;
             try
             {
                 if (transactionServer != null)
                 {
                     transactionServer.ConnectionContext.CommitTransaction();
-                    rollback = true;
+                    committed = true;
                 }
             }
             catch (Exception e)
             {
                 mainException = e;
             }
-            return rollback;
+            return committed;
         }
         /// <summary>
         /// Always returns false. transactionServer is reset only when the SqlConnection exists; in
@@ -228,11 +228,11 @@ namespace JalveNix
         /// </summary>
         public bool RunScript(Server server, string script)
         {
-            bool connected = false;
+            bool executed = false;
             try
             {
                 server.ConnectionContext.ExecuteNonQuery(script);
-                connected = true;
+                executed = true;
             }
             catch (Exception e)
             {
@@ -251,7 +251,7 @@ namespace JalveNix
                     // No transaction was open, or the server had already rolled it back.
                 }
             }
-            return connected;
+            return executed;
         }
         /// <summary>
         /// Opens a separate connection of its own for each call, so the script runs outside any
@@ -259,7 +259,7 @@ namespace JalveNix
         /// </summary>
         public bool RunScript(string script)
         {
-            bool connected = false;
+            bool executed = false;
             using (SqlConnection sqlConn = new SqlConnection(GetConnectionString(true)))
             {
                 try
@@ -268,7 +268,7 @@ namespace JalveNix
                     // Create the Server object on the opened connection.
                     Server myServer = new Server(new ServerConnection(sqlConn));
                     myServer.ConnectionContext.ExecuteNonQuery(script);
-                    connected = true;
+                    executed = true;
                 }
                 catch (Exception e)
                 {
@@ -277,7 +277,7 @@ namespace JalveNix
                 sqlConn.Close();
             }
             
-            return connected;
+            return executed;
         }
         /// <summary>
         /// Builds the string from the current property values on each call. With Windows
