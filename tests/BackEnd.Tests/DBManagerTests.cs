@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JalveNix
 {
-    // Each job of DBManager against SQL Server stand-ins that start here on 127.0.0.2 and 127.0.0.3.
+    // DBManager against SQL Server stand-ins that start here on 127.0.0.2 and 127.0.0.3.
     public class DBManagerTests
     {
         static readonly string Schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Schema.sql"));
