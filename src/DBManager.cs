@@ -355,17 +355,11 @@ namespace JalveNix
         }
         private bool ThreadWasAborted()
         {
-            bool thread_aborted = false;
             ManualResetEvent[] events = new ManualResetEvent[1];
             events[0] = eventThreadAborted;
             // Waits at most 10 ms for the abort event and reports true only once it is set. Each
             // server in the scan can cost up to about 20 ms with the 10 ms sleep above.
-            bool aborted = WaitHandle.WaitAll(events, 10, true);
-            if (aborted)
-            {
-                thread_aborted = true;
-            }
-            return thread_aborted;
+            return WaitHandle.WaitAll(events, 10, true);
         }
         public string GetIxlaTraDBVersion()
         {
@@ -376,10 +370,9 @@ namespace JalveNix
                 {
                     connection.Open();
                     SqlCommand cmd = new SqlCommand("SELECT VALUE FROM SETTINGS WHERE PARAMETER='DBVersion'", connection);
-                    object objVal = cmd.ExecuteScalar();
                     // ExecuteScalar returns null when no DBVersion row exists; ToString then
                     // throws, the error is kept in MainException, and an empty string is returned.
-                    dbVersion = objVal.ToString();
+                    dbVersion = cmd.ExecuteScalar().ToString();
                     connection.Close();
                 }
             }
